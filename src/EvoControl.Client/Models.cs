@@ -1,0 +1,3 @@
+namespace EvoControl.Client;
+
+public sealed record LicenseRequest(string Username, string Password, string LicenseKey, string InstallationId, string DeviceFingerprint, string AppVersion);

@@ -1,0 +1,6 @@
+namespace EvoControl.Client;
+
+public static class AppVersion
+{
+    public const string Current = "0.2.1";
+}
