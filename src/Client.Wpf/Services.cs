@@ -24,7 +24,7 @@ public sealed class ApiClient
         var installationId = DeviceIdentity.GetOrCreateInstallationId();
         var license = await PostAsync<LicenseResponse>(
             "/v1/client/activate",
-            new LicenseRequest(username, password, licenseKey, installationId, DeviceIdentity.Fingerprint(), "0.2.1"),
+            new LicenseRequest(username, password, licenseKey, installationId, DeviceIdentity.Fingerprint(), AppVersion.Current),
             cancellationToken);
         var login = await PostAsync<LoginResponse>("/v1/auth/login", new LoginRequest(username, password), cancellationToken);
         return new ClientSession(login.AccessToken, license.LicenseToken, login.User.Username);
@@ -127,7 +127,7 @@ public sealed class UpdateService
     public async Task<ReleaseInfo?> CheckAsync(CancellationToken token = default)
     {
         var release = await _api.GetLatestReleaseAsync(token);
-        return release is not null && IsNewer(release.Version, "0.2.1") ? release : null;
+        return release is not null && IsNewer(release.Version, AppVersion.Current) ? release : null;
     }
 
     public async Task<string> DownloadAndVerifyAsync(ReleaseInfo release, IProgress<int>? progress = null, CancellationToken token = default)
