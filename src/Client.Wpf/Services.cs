@@ -13,7 +13,7 @@ public sealed class ApiClient
 {
     private readonly HttpClient _http = new()
     {
-        BaseAddress = new Uri("https://service.example"),
+        BaseAddress = new Uri(Environment.GetEnvironmentVariable("EVOCONTROL_API_URL") ?? "https://service.example"),
         Timeout = TimeSpan.FromSeconds(20)
     };
 
