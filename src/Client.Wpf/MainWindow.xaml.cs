@@ -49,7 +49,6 @@ public partial class MainWindow : Window
         try
         {
             var launch = await _api.LaunchAsync(_session.AccessToken, game.Id);
-            _awaitingSiteLogin = false;
             WebView.Source = new Uri(launch.Url);
         }
         catch (Exception ex)
