@@ -23,6 +23,7 @@ namespace EvoControl.Server
             var data = Path.GetFullPath(app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "data"));
             var tokens = new ConcurrentDictionary<string, User>();
             var tickets = new ConcurrentDictionary<string, string>();
+            string ReleaseFile(string name) => Path.Combine(data, "releases", name);
             T Read<T>(string name) => JsonSerializer.Deserialize<T>(File.ReadAllText(Path.Combine(data, name)), Json)!;
             bool LoggedIn(HttpRequest request) => request.Headers.Authorization.ToString() is var header
                 && header.StartsWith("Bearer ") && tokens.ContainsKey(header[7..]);
@@ -65,10 +66,10 @@ namespace EvoControl.Server
             app.MapGet("/v1/client/releases/latest", (string platform, HttpRequest request) =>
             {
                 var release = Read<Release[]>("releases.json")
-                    .Where(r => r.Platform == platform && File.Exists(Path.Combine(data, "releases", r.File)))
+                    .Where(r => r.Platform == platform && File.Exists(ReleaseFile(r.File)))
                     .MaxBy(r => Version.Parse(r.Version.TrimStart('v', 'V')));
                 if (release is null) return Error(404, "배포된 버전이 없습니다.");
-                var bytes = File.ReadAllBytes(Path.Combine(data, "releases", release.File));
+                var bytes = File.ReadAllBytes(ReleaseFile(release.File));
                 return Results.Json(new
                 {
                     release.Version,
@@ -82,8 +83,8 @@ namespace EvoControl.Server
             });
 
             app.MapGet("/downloads/{file}", (string file) =>
-                File.Exists(Path.Combine(data, "releases", file))
-                    ? Results.File(Path.Combine(data, "releases", file), "application/octet-stream")
+                File.Exists(ReleaseFile(file))
+                    ? Results.File(ReleaseFile(file), "application/octet-stream")
                     : Error(404, "파일을 찾을 수 없습니다."));
 
             return app;
