@@ -94,7 +94,14 @@ public partial class MainWindow : Window
         if (_awaitingSiteLogin && success.Length > 0 && WebView.Source?.AbsoluteUri.StartsWith(success, StringComparison.OrdinalIgnoreCase) == true)
         {
             _awaitingSiteLogin = false;
-            WebView.Source = new Uri(AfterLoginUrlBox.Text.Trim());
+            try
+            {
+                WebView.Source = new Uri(AfterLoginUrlBox.Text.Trim());
+            }
+            catch (Exception ex)
+            {
+                ErrorText.Text = ex.Message;
+            }
         }
     }
 }
