@@ -18,8 +18,7 @@ public partial class LoginWindow : Window
     {
         try
         {
-            var release = await new UpdateService(_api).CheckAsync();
-            _release = release;
+            _release = await new UpdateService(_api).CheckAsync();
             if (_release is null)
             {
                 return;
