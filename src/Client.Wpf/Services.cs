@@ -175,8 +175,8 @@ public sealed class UpdateService
 
     private static bool IsNewer(string latest, string current)
     {
-        return Version.TryParse(latest.TrimStart('v', 'V'), out var a) &&
-               Version.TryParse(current.TrimStart('v', 'V'), out var b) &&
-               a > b;
+        return Version.TryParse(latest.TrimStart('v', 'V'), out var latestVersion) &&
+               Version.TryParse(current.TrimStart('v', 'V'), out var currentVersion) &&
+               latestVersion > currentVersion;
     }
 }
